@@ -165,11 +165,9 @@ namespace Moonshot_1_3_RenneLorging
                 //This segment determines what to do when a fullscan is detected
                 if (MSOrder == "MS")
                 {
-                    // Exclusive-or: this resets when the stopwatch has not started and the scan
-                    // number is not "1", or when it has started and the scan number is "1". So the
-                    // first full scan of a run, or a later scan 1, restarts the clock and clears
+                    // The first full scan of a run, or a later scan 1, restarts the clock and clears
                     // every ion's exclusion state.
-                    if (!stopwatch_started ^ scan_number == "1")
+                    if (!stopwatch_started || scan_number == "1")
                     {
                         run_time.Restart();
                         stopwatch_started = true;
@@ -193,10 +191,6 @@ namespace Moonshot_1_3_RenneLorging
                     {
                         // This boolean determines if the m/z and charge of the precursor scan are within the tolerance of the inclusion list
                         bool passed_initial_checks = false;
-                        // This sets the field on every ion of every full scan, so the value passed
-                        // in as imported_match_rt has no effect after the first full scan.
-                        // Check_RT is called whatever this flag holds.
-                        check_for_RT = true;
                         //Add in a condition so that molecules that have failed three times in a row waiting period will be under a waiting period
                         if (ion.Failed_sn_checks == 3) {
                             if (!ion.Current_Exclusion)
@@ -349,8 +343,9 @@ namespace Moonshot_1_3_RenneLorging
         {
             Boolean pass = false;
             // The bounds are strict, so an RT exactly equal to RT_low or RT_high fails. Both the
-            // bounds and the RT are in minutes since the last stopwatch restart.
-            if (inclusion_ion.RT_low < retention_time && inclusion_ion.RT_high > retention_time)
+            // bounds and the RT are in minutes since the last stopwatch restart. With the check
+            // off, every RT passes.
+            if (!check_for_RT || inclusion_ion.RT_low < retention_time && inclusion_ion.RT_high > retention_time)
             {
                 pass = true;
             }
@@ -409,13 +404,11 @@ namespace Moonshot_1_3_RenneLorging
         {
 
             ICustomScan newScan = m_scans.CreateCustomScan();
-            // The ID in the log is read after the increment, so it is one higher than the
-            // RunningNumber that was set.
             newScan.RunningNumber = m_outgoingScanId++;
 
             //The following section will set the scan settings 
             List<string> outputScanSettings = new List<string>();
-            outputScanSettings.Add("Scan ID:\t" + Convert.ToString(m_outgoingScanId));
+            outputScanSettings.Add("Scan ID:\t" + Convert.ToString(newScan.RunningNumber));
             outputScanSettings.Add("Scan Type:\tTargeted MS2");
 
             string ms2Scan_Ranges = "[";
@@ -602,9 +595,12 @@ namespace Moonshot_1_3_RenneLorging
                 }
                 else
                 {
-                    // msx_reasons is still empty on this path, so a blank line is logged.
                     Output_to_file("Scan: " + scan_num.ToString() + "\t Failure: MSX unsuccessfully analyzed: ");
                     inc_ion.Failed_sn_checks++;
+                    for (int i = 0; i < msx_reason.Count(); i++)
+                    {
+                        msx_reasons += msx_reason[i];
+                    }
                     Output_to_file(msx_reasons);
                 }
             }
@@ -623,7 +619,7 @@ namespace Moonshot_1_3_RenneLorging
                         newScan.RunningNumber = m_outgoingScanId++;
 
                         List<String> outputScanSettings = new List<String>();
-                        outputScanSettings.Add("Scan ID:\t" + Convert.ToString(m_outgoingScanId));
+                        outputScanSettings.Add("Scan ID:\t" + Convert.ToString(newScan.RunningNumber));
                         outputScanSettings.Add("Scan Type:\tmsx");
                         string low_mass = Convert.ToString(temp_ion.Triggered_mass - mS2Settings.DDA_ISO / 2);
                         string high_mass = Convert.ToString(temp_ion.Triggered_mass + mS2Settings.DDA_ISO / 2);
@@ -697,7 +693,7 @@ namespace Moonshot_1_3_RenneLorging
                         newScan.RunningNumber = m_outgoingScanId++;
 
                         List<String> outputScanSettings = new List<String>();
-                        outputScanSettings.Add("Scan ID:\t" + Convert.ToString(m_outgoingScanId));
+                        outputScanSettings.Add("Scan ID:\t" + Convert.ToString(newScan.RunningNumber));
                         outputScanSettings.Add("Scan Type:\tmsx");
                         string low_mass = Convert.ToString(temp_ion.Triggered_mass - mS2Settings.DDA_ISO / 2);
                         string high_mass = Convert.ToString(temp_ion.Triggered_mass + mS2Settings.DDA_ISO / 2);

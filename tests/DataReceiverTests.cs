@@ -61,5 +61,75 @@ namespace Moonshot_1_3_RenneLorging
             Assert.Contains("INCLUSION TABLE UPLOADED\nParent Mass\tParent Charge\tRetention Time Low\tRetention Time High\tTriggered Mass\tParent Ion Fragments\n" +
                 "500.25\t2\t0\t1\t504.26\t300.15\t401.2\t\n", log);
         }
+
+        [Fact]
+        public void FoundIonsGoOutInOneMsx()
+        {
+            string log = Run(Settings, "500.25\t2\t-1\t10\t504.25\t10\n300.5\t1\t-1\t10\t304.5\t10\n",
+                "FullScans=1\n500.25 2 100000 1 1\n300.5 0 100000 1 1\n");
+            Assert.Contains("Scan number: 1\t500.25 was found", log);
+            Assert.Contains("Scan number: 1\t300.5 was found", log);
+            Assert.Contains("Scan ID:\t1\tScan Type:\tTargeted MS2\tMsxInjectRanges\t[(499.25,501.25),(299.5,301.5)]\tFirstMass\t100\tNCE\t30\t" +
+                "LastMass\t1043\tMsxInjectTargets\t[50000,50000]\tMsxInjectMaxITs\t[100,100]\n", log);
+        }
+
+        [Fact]
+        public void IonsOutsideTheirChecksAreNotFound()
+        {
+            string inclusion = "1000.5\t2\t5\t10\t1004.5\t10\n600.21\t2\t-1\t10\t604.2\t10\n700.5\t2\t-1\t10\t704.5\t10\n" +
+                "300.5\t2\t-1\t10\t304.5\t10\n800.5\t2\t-1\t10\t804.5\t100\n900.5\t2\t-1\t10\t904.5\t10\n";
+            string acquisition = "FullScans=1\n1000.5 2 100000 1 1\n600.2 2 100000 1 1\n700.5 3 100000 1 1\n300.5 0 100000 1 1\n" +
+                "800.5 2 6000 1 1\n900.5 2 3000 1 1\n";
+            string log = Run(Settings, inclusion, acquisition);
+            Assert.DoesNotContain("was found", log);
+            log = Run(Settings.Replace("MatchRT=True", "MatchRT=False"), inclusion, acquisition);
+            Assert.Contains("1000.5 was found", log);
+            Assert.Single(log.Split('\n'), line => line.Contains("was found"));
+        }
+
+        [Fact]
+        public void ConfirmedIonSendsTriggerScan()
+        {
+            string[] expected =
+            {
+                "[(495.25,497.25),(499.25,501.25)]\tFirstMass\t100\tNCE\t30\tLastMass\t1041\tMsxInjectTargets\t[50000,50000]\tMsxInjectMaxITs\t[100,100]",
+                "[(495.25,497.25),(499.25,501.25)]\tFirstMass\t100\tNCE\t30\tLastMass\t1041\tMsxInjectTargets\t[70000,50000]\tMsxInjectMaxITs\t[200,100]",
+                "[(495.25,497.25)]\tFirstMass\t100\tNCE\t30\tLastMass\t1032\tMsxInjectTargets\t[50000]\tMsxInjectMaxITs\t[100]",
+                "[(495.25,497.25)]\tFirstMass\t100\tNCE\t30\tLastMass\t1032\tMsxInjectTargets\t[70000]\tMsxInjectMaxITs\t[200]"
+            };
+            for (int i = 0; i < expected.Length; i++)
+            {
+                string log = Run(Settings.Replace("EndoOnly=False", "EndoOnly=" + (i > 1)).Replace("IndepententParam=False", "IndepententParam=" + (i % 2 == 1)),
+                    "500.25\t2\t-1\t10\t496.25\t10\t200\t300\t400\t500\t600\n", "FullScans=1\n500.25 2 100000 1 1 200:5000 300:5000 400:5000 500:5000\n");
+                Assert.Contains("Scan: 2\t SUCCESS: MSX successfully analyzed: 500.25 will trigger 496.25\n", log);
+                Assert.Contains("Scan ID:\t2\tScan Type:\tmsx\tMsxInjectRanges\t" + expected[i] + "\n", log);
+            }
+        }
+
+        [Fact]
+        public void UnconfirmedIonsFail()
+        {
+            string log = Run(Settings, "600.5\t2\t-1\t10\t604.5\t10\t210\t310\t410\t510\n700.5\t2\t-1\t10\t704.5\t10\t220\t320\t420\t520\t620\n",
+                "FullScans=1\n600.5 2 100000 1 1 210:500 310:500 410:500 510:500\n700.5 2 100000 1 1 220:5000 320:5000\n");
+            Assert.Contains("Scan: 2\t FAILURE: The fragments of 600.5 did not have an average S/N of 10 The measured avg S/N was 5\n" +
+                "\tThe ion 600.5 has a number of failed SN checks of 1\n\t210(210)\t310(310)\t410(410)\t510(510)\n", log);
+            Assert.Contains("Scan: 2\t Failure: MSX unsuccessfully analyzed: \n\t220(220)\t320(320)\t420(Not Found)\t520(Not Found)\t620(Not Found)\n", log);
+            Assert.DoesNotContain("SUCCESS", log);
+        }
+
+        [Fact]
+        public void ThreeFailuresExcludeAnIonForAWhile()
+        {
+            string weak = " 200:100 300:100 400:100 500:100\n", strong = " 200:5000 300:5000 400:5000 500:5000\n";
+            string log = Run(Settings.Replace("Dynamic_exclusion=30", "Dynamic_exclusion=0.5"),
+                "600.5\t2\t-1\t10\t604.5\t10\t210\t310\t410\t510\n500.25\t2\t-1\t10\t504.25\t10\t200\t300\t400\t500\n",
+                "FullScans=14\n600.5 2 100000 1 14 210:100 310:100 410:100 510:100\n500.25 2 100000 1 1" + strong +
+                "500.25 2 100000 2 3" + weak + "500.25 2 100000 4 4" + strong + "500.25 2 100000 5 5" + weak + "500.25 2 100000 6 14" + strong);
+            Assert.Contains("Ion 600.5 is excluded until", log);
+            Assert.Matches(@"Ion 600.5 no longer excluded\nScan number: \d+\t600.5 was found", log);
+            Assert.DoesNotContain("Ion 500.25 is excluded", log);
+            Assert.Single(log.Split('\n'), line => line.StartsWith("First Success for Ion: 500.25"));
+            Assert.DoesNotContain("First Success for Ion: 600.5", log);
+        }
     }
 }
