@@ -63,6 +63,16 @@ namespace Moonshot_1_3_RenneLorging
         }
 
         [Fact]
+        public void RawFileBannerEndAndPeakDump()
+        {
+            string log = Run(Settings, "", "FullScans=2\n500.25 2 100000 1 2\n300.5 0 20000 2 2\n");
+            Assert.Contains("SCAN DATA\n===========D:\\data\\Test.raw=========== \n", log);
+            Assert.Contains("\n===========END OF RAW FILE=========== \n", log);
+            WaitFor(() => Read("Test.txt") == "Scan Number\tmz\tCharge\tIntensity\tResolution\n" +
+                "Scan1\t500.25\t2\t100000\t60000\nScan2\t500.25\t2\t100000\t60000\nScan2\t300.5\t\t20000\t60000\n");
+        }
+
+        [Fact]
         public void FoundIonsGoOutInOneMsx()
         {
             string log = Run(Settings, "500.25\t2\t-1\t10\t504.25\t10\n300.5\t1\t-1\t10\t304.5\t10\n",
@@ -130,6 +140,21 @@ namespace Moonshot_1_3_RenneLorging
             Assert.DoesNotContain("Ion 500.25 is excluded", log);
             Assert.Single(log.Split('\n'), line => line.StartsWith("First Success for Ion: 500.25"));
             Assert.DoesNotContain("First Success for Ion: 600.5", log);
+        }
+
+        [Fact]
+        public void QueuedScansGoOutInOrder()
+        {
+            Run(Settings, "500.25\t2\t-1\t10\t504.25\t10\t200\t300\t400\t500\n600.5\t2\t-1\t10\t604.5\t10\t210\t310\t410\t510\n",
+                "FullScans=2\n500.25 2 100000 1 2 200:5000 300:5000 400:5000 500:5000\n600.5 2 100000 1 2 210:5000 310:5000 410:5000 510:5000\n");
+            Assert.Equal(new[]
+            {
+                "Custom scan 1: MsxInjectRanges [(499.25,501.25),(599.5,601.5)] LastMass 1247",
+                "Custom scan 2: MsxInjectRanges [(503.25,505.25),(499.25,501.25)] LastMass 1049",
+                "Custom scan 3: MsxInjectRanges [(603.5,605.5),(599.5,601.5)] LastMass 1253",
+                "Custom scan 4: MsxInjectRanges [(499.25,501.25),(599.5,601.5)] LastMass 1247"
+            }, console.ToString().Split('\n').Where(line => line.StartsWith("Custom scan")).Take(4));
+            Assert.Contains("Scan: 6\t SUCCESS: MSX successfully analyzed: 600.5 will trigger 604.5", Read("Moonshot Workflow.txt"));
         }
     }
 }
