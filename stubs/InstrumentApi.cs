@@ -2,7 +2,6 @@
 // members that the program calls, in their namespaces. SimulatedInstrument.cs plays the instrument.
 using System;
 using System.Collections.Generic;
-using Thermo.Interfaces.ExplorisAccess_V1;
 using Thermo.Interfaces.ExplorisAccess_V1.Control.Acquisition;
 using Thermo.Interfaces.ExplorisAccess_V1.MsScanContainer;
 using Thermo.Interfaces.InstrumentAccess_V1.Control;

@@ -25,7 +25,7 @@ namespace Thermo.TNG.Factory
         private readonly ConcurrentQueue<ICustomScan> customScans = new ConcurrentQueue<ICustomScan>();
         private EventHandler<MsScanEventArgs> msScanArrived;
         private bool started;
-        private bool stopped;
+        private volatile bool stopped;
 
         public SimulatedInstrument()
         {
