@@ -39,6 +39,7 @@ namespace Moonshot_1_3_RenneLorging
         private IScans m_scans;
         private List<ICustomScan> m_scansToBePlaced = new List<ICustomScan>();
         private List<double> last_masses_sent = new List<double>();
+        private List<List<IncludedIon>> ions_sent = new List<List<IncludedIon>>();
 
 
         internal DataReceiver(List<IncludedIon> imported_inclusion, MS2Settings imported_ms2Settings, string imported_path, double imported_ppm, double imported_time, bool imported_match_rt)
@@ -192,7 +193,7 @@ namespace Moonshot_1_3_RenneLorging
                         // This boolean determines if the m/z and charge of the precursor scan are within the tolerance of the inclusion list
                         bool passed_initial_checks = false;
                         //Add in a condition so that molecules that have failed three times in a row waiting period will be under a waiting period
-                        if (ion.Failed_sn_checks == 3) {
+                        if (ion.Failed_sn_checks >= 3) {
                             if (!ion.Current_Exclusion)
                             {
                                 ion.Current_Exclusion = true;
@@ -240,24 +241,23 @@ namespace Moonshot_1_3_RenneLorging
                 }
                 
                 // Any non-MS scan after a custom scan is checked, but only a scan whose HighMass
-                // equals a LastMass already sent is counted as the msx result. Matching is by
-                // exact double equality of the parsed header value. highMass here is read before
-                // the MS check, and highMassMsx is not used.
+                // equals the LastMass of an msx scan still waiting is counted as its result.
+                // Matching is by exact double equality of the parsed header value. highMass here
+                // is read before the MS check, and highMassMsx is not used.
                 if(custom_scan_sent && MSOrder != "MS")
                 {
                     scan.Header.TryGetValue("HighMass", out string highMassMsx);
 
                     List<Thermo.Interfaces.SpectrumFormat_V1.ICentroid> precursorList = scan.Centroids.ToList();
-                    // last_masses_sent is never cleared, so a HighMass matching any earlier msx
-                    // scan also passes this check.
-                    if (last_masses_sent.Contains(Double.Parse(highMass)))
+                    int sent = last_masses_sent.IndexOf(Double.Parse(highMass));
+                    if (sent >= 0)
                     {
-                        Analyze_MSX_Scan(ions_to_analyze, precursorList,noise_sum,scan_number);
-                        // The flag and the pending list are reset only after a matching scan is
-                        // analysed. Any msx scans placed in the meantime add their ions to the
-                        // same ions_to_analyze list, through its Contains check.
-                        custom_scan_sent = false;
-                        ions_to_analyze.Clear();
+                        Analyze_MSX_Scan(ions_sent[sent], precursorList,noise_sum,scan_number);
+                        // The msx scans go out in order, so this result also ends the wait of any
+                        // msx scan placed before it.
+                        last_masses_sent.RemoveRange(0, sent + 1);
+                        ions_sent.RemoveRange(0, sent + 1);
+                        custom_scan_sent = ions_sent.Count != 0;
                     }
                 }
             }
@@ -443,6 +443,8 @@ namespace Moonshot_1_3_RenneLorging
             // differ from the endogenous scans below, so HighMass can tell the msx result apart.
             double last_mass_scan = Math.Min(max_last_mass, Math.Round(1.02 * last_mass + 20, 0) + 2);
             last_masses_sent.Add(last_mass_scan);
+            ions_sent.Add(ions_to_analyze);
+            ions_to_analyze = new List<IncludedIon>();
             // The trailing comma is trimmed before the list is closed. precursorList is never
             // empty here, because the caller checks Count > 0.
             ms2Scan_Ranges = ms2Scan_Ranges.Remove(ms2Scan_Ranges.Length - 1);
@@ -495,7 +497,7 @@ namespace Moonshot_1_3_RenneLorging
                 }
             }
             // This is set even when placement failed, so a failed scan still waits for a matching
-            // HighMass.
+            // HighMass, until the result of a later msx scan arrives.
             custom_scan_sent = true;
         }
         /// <summary>

@@ -118,7 +118,8 @@ namespace Thermo.TNG.Factory
             {
                 List<Compound> eluting = compounds.Where(c => c.First <= full_scan && full_scan <= c.Last).ToList();
                 Raise(++scan_number, "MS", "2000", eluting.Select(c => c.Peak));
-                while (!stopped && customScans.TryDequeue(out ICustomScan custom))
+                int custom_scans = settings.ContainsKey("CustomScansPerFullScan") ? int.Parse(settings["CustomScansPerFullScan"]) : int.MaxValue;
+                while (!stopped && custom_scans-- > 0 && customScans.TryDequeue(out ICustomScan custom))
                 {
                     Console.WriteLine("Custom scan {0}: MsxInjectRanges {1} LastMass {2}", custom.RunningNumber, custom.Values["MsxInjectRanges"], custom.Values["LastMass"]);
                     double first_mass = double.Parse(custom.Values["FirstMass"]);

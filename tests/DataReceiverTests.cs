@@ -140,6 +140,9 @@ namespace Moonshot_1_3_RenneLorging
             Assert.DoesNotContain("Ion 500.25 is excluded", log);
             Assert.Single(log.Split('\n'), line => line.StartsWith("First Success for Ion: 500.25"));
             Assert.DoesNotContain("First Success for Ion: 600.5", log);
+            log = Run(Settings.Replace("Dynamic_exclusion=30", "Dynamic_exclusion=0.5"), "600.5\t2\t-1\t10\t604.5\t10\t210\t310\t410\t510\n500.25\t2\t-1\t10\t504.25\t10\t200\t300\t400\t500\n",
+                "FullScans=14\nCustomScansPerFullScan=1\n600.5 2 100000 1 14 210:100 310:100 410:100 510:100\n500.25 2 100000 1 14" + strong);
+            Assert.Contains("Ion 600.5 no longer excluded", log);
         }
 
         [Fact]
@@ -155,6 +158,10 @@ namespace Moonshot_1_3_RenneLorging
                 "Custom scan 4: MsxInjectRanges [(499.25,501.25),(599.5,601.5)] LastMass 1247"
             }, console.ToString().Split('\n').Where(line => line.StartsWith("Custom scan")).Take(4));
             Assert.Contains("Scan: 6\t SUCCESS: MSX successfully analyzed: 600.5 will trigger 604.5", Read("Moonshot Workflow.txt"));
+            string log = Run(Settings, "500.25\t2\t-1\t10\t504.25\t10\t200\t300\t400\t500\n600.5\t2\t-1\t10\t604.5\t10\t210\t310\t410\t510\n",
+                "FullScans=4\nCustomScansPerFullScan=1\n500.25 2 100000 1 4 200:5000 300:5000 400:5000 500:5000\n600.5 2 100000 3 4 210:5000 310:5000 410:5000 510:5000\n");
+            Assert.DoesNotContain("FAILURE", log);
+            Assert.Contains("Scan: 8\t SUCCESS: MSX successfully analyzed: 600.5 will trigger 604.5", log);
         }
     }
 }
