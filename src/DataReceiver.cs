@@ -20,7 +20,6 @@ namespace Moonshot_1_3_RenneLorging
         private List<IncludedIon> m_inclusion_list;
         private bool check_for_RT;
         private double ppm = 50;
-        private List<double> last_mass_sent = new List<double>();
         private List<IncludedIon> ions_to_analyze = new List<IncludedIon>();
         private bool custom_scan_sent;
         private Stopwatch run_time = Stopwatch.StartNew();
@@ -79,16 +78,16 @@ namespace Moonshot_1_3_RenneLorging
                 // Integer division, so the minutes are logged as whole numbers.
                 sw.WriteLine("The runtime is: {0}", runtime/60000);
                 sw.WriteLine("Retention time check is: {0}", check_for_RT);
-                sw.WriteLine("MS Intensity Threshold: {0}", Convert.ToString(mS2Settings.MS_intensity_check));
+                sw.WriteLine("MS Intensity Threshold: {0}", mS2Settings.MS_intensity_check);
                 sw.WriteLine("AGC Target: {0}", mS2Settings.AGC);
                 sw.WriteLine("Maximum IT: {0}", mS2Settings.Max_IT);
-                sw.WriteLine("Dynamic Exclusion: {0}", Convert.ToString(mS2Settings.Dynamic_exclusion));
-                sw.WriteLine("Endo Only: {0}", Convert.ToString(mS2Settings.EndoOnly));
-                sw.WriteLine("Independent Params: {0}", Convert.ToString(mS2Settings.IndepententParam));
+                sw.WriteLine("Dynamic Exclusion: {0}", mS2Settings.Dynamic_exclusion);
+                sw.WriteLine("Endo Only: {0}", mS2Settings.EndoOnly);
+                sw.WriteLine("Independent Params: {0}", mS2Settings.IndepententParam);
                 if (mS2Settings.IndepententParam)
                 {
-                    sw.WriteLine("Endo AGC: {0}", Convert.ToString(mS2Settings.EndoAGC));
-                    sw.WriteLine("Endo Max IT: {0}", Convert.ToString(mS2Settings.EndoMaxIT));
+                    sw.WriteLine("Endo AGC: {0}", mS2Settings.EndoAGC);
+                    sw.WriteLine("Endo Max IT: {0}", mS2Settings.EndoMaxIT);
                 }
                 else
                 {
@@ -119,7 +118,7 @@ namespace Moonshot_1_3_RenneLorging
 
                 Connection.CheckApi(container, api, TimeSpan.FromSeconds(2));
 
-                var scansSoft = m_scans = api.Control.GetScans(false);
+                m_scans = api.Control.GetScans(false);
                 try
                 {
                     var msScanContainer = api.GetMsScanContainer(0);
@@ -140,7 +139,7 @@ namespace Moonshot_1_3_RenneLorging
                 }
                 finally
                 {
-                    scansSoft?.Dispose();
+                    m_scans?.Dispose();
                 }
             }
         }
@@ -180,7 +179,7 @@ namespace Moonshot_1_3_RenneLorging
                             ion.Successful_Trigger = false;
                         }
                     }
-                    double current_RT = Convert.ToDouble(run_time.ElapsedMilliseconds); //Will take the run time and convert it into minutes so that it can be compared to the RT from the inclusion file
+                    double current_RT = run_time.ElapsedMilliseconds; //Will take the run time and convert it into minutes so that it can be compared to the RT from the inclusion file
                     current_RT /= 60000;
                     List<Thermo.Interfaces.SpectrumFormat_V1.ICentroid> precursorList = scan.Centroids.ToList();
                     List<IncludedIon> ions_to_fragment_with_msx = new List<IncludedIon>();
@@ -227,7 +226,7 @@ namespace Moonshot_1_3_RenneLorging
                             if (RT_check && passed_initial_checks)
                             {
                                 Console.WriteLine("The ion {0} passed all checks for msx. It will be sent for analysis", ion.Parent_mass);
-                                String output = "Scan number: " + scan_number.ToString() + "\t" + ion.Parent_mass.ToString() + " was found" +
+                                String output = "Scan number: " + scan_number + "\t" + ion.Parent_mass.ToString() + " was found" +
                                                 "\tRetention Time: \t" + Math.Round(current_RT, 2).ToString();
                                 Output_to_file(output);
                                 ions_to_fragment_with_msx.Add(ion);
@@ -242,12 +241,10 @@ namespace Moonshot_1_3_RenneLorging
                 
                 // Any non-MS scan after a custom scan is checked, but only a scan whose HighMass
                 // equals the LastMass of an msx scan still waiting is counted as its result.
-                // Matching is by exact double equality of the parsed header value. highMass here
-                // is read before the MS check, and highMassMsx is not used.
+                // Matching is by exact double equality of the parsed header value, read before
+                // the MS check.
                 if(custom_scan_sent && MSOrder != "MS")
                 {
-                    scan.Header.TryGetValue("HighMass", out string highMassMsx);
-
                     List<Thermo.Interfaces.SpectrumFormat_V1.ICentroid> precursorList = scan.Centroids.ToList();
                     int sent = last_masses_sent.IndexOf(Double.Parse(highMass));
                     if (sent >= 0)
@@ -408,7 +405,7 @@ namespace Moonshot_1_3_RenneLorging
 
             //The following section will set the scan settings 
             List<string> outputScanSettings = new List<string>();
-            outputScanSettings.Add("Scan ID:\t" + Convert.ToString(newScan.RunningNumber));
+            outputScanSettings.Add("Scan ID:\t" + newScan.RunningNumber);
             outputScanSettings.Add("Scan Type:\tTargeted MS2");
 
             string ms2Scan_Ranges = "[";
@@ -514,7 +511,6 @@ namespace Moonshot_1_3_RenneLorging
         /// <param name="scan_number"></param>
         private void Analyze_MSX_Scan(List<IncludedIon> ions_to_analyze, List<Thermo.Interfaces.SpectrumFormat_V1.ICentroid> centroids, double noise_level, String scan_number)
         {
-            String scan_num = scan_number;
             List<IncludedIon> success_triggers = new List<IncludedIon>();
             foreach (IncludedIon inc_ion in ions_to_analyze)
             {
@@ -563,7 +559,7 @@ namespace Moonshot_1_3_RenneLorging
                     inc_ion.Failed_sn_checks++;
                     Console.WriteLine("The fragments of {0} did not have an average S/N of {1}.  The measured avg S/N was {2}", inc_ion.Parent_mass,
                                                                                                                             inc_ion.SN_Threshold, sn_check);
-                    Output_to_file("Scan: " + scan_num.ToString() + "\t FAILURE: The fragments of " + inc_ion.Parent_mass.ToString() + " did not have an average S/N of " +
+                    Output_to_file("Scan: " + scan_number + "\t FAILURE: The fragments of " + inc_ion.Parent_mass.ToString() + " did not have an average S/N of " +
                         inc_ion.SN_Threshold.ToString() + " The measured avg S/N was " + sn_check + "\n\tThe ion " + inc_ion.Parent_mass.ToString() +
                         " has a number of failed SN checks of " + inc_ion.Failed_sn_checks.ToString());
                     for (int i = 0; i< msx_reason.Count();i++)
@@ -581,7 +577,7 @@ namespace Moonshot_1_3_RenneLorging
                         inc_ion.Failed_sn_checks--;
                     }
                     Console.WriteLine("MSX successfully analyzed: {0} will trigger {1}", inc_ion.Parent_mass, inc_ion.Triggered_mass);
-                    Output_to_file("Scan: " + scan_num.ToString() + "\t SUCCESS: MSX successfully analyzed: " + inc_ion.Parent_mass.ToString() + " will trigger " + inc_ion.Triggered_mass.ToString());
+                    Output_to_file("Scan: " + scan_number + "\t SUCCESS: MSX successfully analyzed: " + inc_ion.Parent_mass.ToString() + " will trigger " + inc_ion.Triggered_mass.ToString());
                     for (int i = 0; i < msx_reason.Count(); i++)
                     {
                         msx_reasons += msx_reason[i];
@@ -597,7 +593,7 @@ namespace Moonshot_1_3_RenneLorging
                 }
                 else
                 {
-                    Output_to_file("Scan: " + scan_num.ToString() + "\t Failure: MSX unsuccessfully analyzed: ");
+                    Output_to_file("Scan: " + scan_number + "\t Failure: MSX unsuccessfully analyzed: ");
                     inc_ion.Failed_sn_checks++;
                     for (int i = 0; i < msx_reason.Count(); i++)
                     {
@@ -621,7 +617,7 @@ namespace Moonshot_1_3_RenneLorging
                         newScan.RunningNumber = m_outgoingScanId++;
 
                         List<String> outputScanSettings = new List<String>();
-                        outputScanSettings.Add("Scan ID:\t" + Convert.ToString(newScan.RunningNumber));
+                        outputScanSettings.Add("Scan ID:\t" + newScan.RunningNumber);
                         outputScanSettings.Add("Scan Type:\tmsx");
                         string low_mass = Convert.ToString(temp_ion.Triggered_mass - mS2Settings.DDA_ISO / 2);
                         string high_mass = Convert.ToString(temp_ion.Triggered_mass + mS2Settings.DDA_ISO / 2);
@@ -695,7 +691,7 @@ namespace Moonshot_1_3_RenneLorging
                         newScan.RunningNumber = m_outgoingScanId++;
 
                         List<String> outputScanSettings = new List<String>();
-                        outputScanSettings.Add("Scan ID:\t" + Convert.ToString(newScan.RunningNumber));
+                        outputScanSettings.Add("Scan ID:\t" + newScan.RunningNumber);
                         outputScanSettings.Add("Scan Type:\tmsx");
                         string low_mass = Convert.ToString(temp_ion.Triggered_mass - mS2Settings.DDA_ISO / 2);
                         string high_mass = Convert.ToString(temp_ion.Triggered_mass + mS2Settings.DDA_ISO / 2);
@@ -765,12 +761,11 @@ namespace Moonshot_1_3_RenneLorging
         /// <param name="ouput_line"></param>
         private void Output_to_file(String ouput_line)
         {
-            String line = ouput_line; 
             // The file is reopened in append mode for every line, so each line is on disk as soon
             // as it is written. Calls from different event threads are not serialised.
             using (StreamWriter sw = new StreamWriter(filename, true))
             {
-                sw.WriteLine(line);
+                sw.WriteLine(ouput_line);
             }
         }
         /// <summary>
