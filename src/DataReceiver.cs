@@ -131,7 +131,7 @@ namespace Moonshot_1_3_RenneLorging
                     // Blocks the calling thread for the runtime in milliseconds. All the work
                     // happens in the event handlers that are subscribed above, which run on API
                     // threads. The handlers are unsubscribed in reverse order once the wait ends.
-                    Thread.CurrentThread.Join(runtime); //Method paused until runtime has expired (which is determined a few lines up in DoJob)
+                    Thread.CurrentThread.Join(runtime); //Method paused until runtime has expired (which is set in the constructor)
                     msScanContainer.MsScanArrived -= Orbitrap_MsScanArrived;
                     m_scans.CanAcceptNextCustomScan -= M_scans_CanAcceptNextCustomScan;
                     api.Control.Acquisition.AcquisitionStreamClosing -= Orbitrap_AcquisitionStreamClosing;
@@ -293,13 +293,13 @@ namespace Moonshot_1_3_RenneLorging
             // This assumes RawFileName is present and ends with a four-character extension such as
             // ".raw". A missing value makes rfname null, so Split throws. A name shorter than four
             // characters makes Remove throw.
-            string[] temp_name = rfname.Split('\\');
-            String temp2 = temp_name.Last();
-            temp2 = temp2.Remove(temp2.Length - 4);
+            string[] rfname_parts = rfname.Split('\\');
+            String raw_file_name = rfname_parts.Last();
+            raw_file_name = raw_file_name.Remove(raw_file_name.Length - 4);
             rf_filename = "C:\\ProgramData\\Thermo\\Exploris\\instrument\\Moonshot\\";
             rf_filename += DateTime.Now.ToString("yyyy'_'M'_'d'_'HH'_'mm");
             rf_filename += " ";
-            rf_filename += temp2 + ".txt";
+            rf_filename += raw_file_name + ".txt";
             for (int i = 0; i < 11; i++)
             {
                 output += "=";
@@ -625,12 +625,12 @@ namespace Moonshot_1_3_RenneLorging
                         // parent charge, plus 2 % plus 20, capped at 8000. It has no +2, unlike
                         // the confirmation scan.
                         double final_mass = Math.Min(max_last_mass, Math.Round(1.02 * temp_ion.Parent_charge * Math.Max(temp_ion.Triggered_mass, temp_ion.Parent_mass) + 20, 0));
-                        string mzInjectTargets_1 = "[(" + low_mass + "," + high_mass + "),";
+                        string mzInjectRanges = "[(" + low_mass + "," + high_mass + "),";
                         low_mass = Convert.ToString(temp_ion.Parent_mass - mS2Settings.DDA_ISO / 2);
                         high_mass = Convert.ToString(temp_ion.Parent_mass + mS2Settings.DDA_ISO / 2);
-                        mzInjectTargets_1 = mzInjectTargets_1 + "(" + low_mass + "," + high_mass + ")]";
-                        newScan.Values["MsxInjectRanges"] = mzInjectTargets_1;
-                        outputScanSettings.Add("MsxInjectRanges\t" + mzInjectTargets_1);
+                        mzInjectRanges = mzInjectRanges + "(" + low_mass + "," + high_mass + ")]";
+                        newScan.Values["MsxInjectRanges"] = mzInjectRanges;
+                        outputScanSettings.Add("MsxInjectRanges\t" + mzInjectRanges);
                         newScan.Values["FirstMass"] = mS2Settings.FirstMass.ToString();
                         outputScanSettings.Add("FirstMass\t" + mS2Settings.FirstMass.ToString());
                         newScan.Values["NCE"] = mS2Settings.DDA_NCE.ToString();
@@ -643,9 +643,9 @@ namespace Moonshot_1_3_RenneLorging
                             newScan.Values["MsxInjectTargets"] = mzInjectTargets_AGC;
                             outputScanSettings.Add("MsxInjectTargets\t" + mzInjectTargets_AGC);
                             //This adds the maximum injection time  
-                            string mzInjectTargets_MaxIT = "[" + mS2Settings.Max_IT + "," + mS2Settings.Max_IT + "]";
-                            newScan.Values["MsxInjectMaxITs"] = mzInjectTargets_MaxIT;
-                            outputScanSettings.Add("MsxInjectMaxITs\t" + mzInjectTargets_MaxIT);
+                            string mzInjectMaxITs = "[" + mS2Settings.Max_IT + "," + mS2Settings.Max_IT + "]";
+                            newScan.Values["MsxInjectMaxITs"] = mzInjectMaxITs;
+                            outputScanSettings.Add("MsxInjectMaxITs\t" + mzInjectMaxITs);
                         }
                         else
                         {
@@ -653,9 +653,9 @@ namespace Moonshot_1_3_RenneLorging
                             newScan.Values["MsxInjectTargets"] = mzInjectTargets_AGC;
                             outputScanSettings.Add("MsxInjectTargets\t" + mzInjectTargets_AGC);
                             //This adds the maximum injection time  
-                            string mzInjectTargets_MaxIT = "[" + mS2Settings.EndoMaxIT + "," + mS2Settings.Max_IT + "]";
-                            newScan.Values["MsxInjectMaxITs"] = mzInjectTargets_MaxIT;
-                            outputScanSettings.Add("MsxInjectMaxITs\t" + mzInjectTargets_MaxIT);
+                            string mzInjectMaxITs = "[" + mS2Settings.EndoMaxIT + "," + mS2Settings.Max_IT + "]";
+                            newScan.Values["MsxInjectMaxITs"] = mzInjectMaxITs;
+                            outputScanSettings.Add("MsxInjectMaxITs\t" + mzInjectMaxITs);
                         }
 
                    
@@ -698,9 +698,9 @@ namespace Moonshot_1_3_RenneLorging
                         // EndoOnly: only the triggered-mass window is isolated, so LastMass is
                         // based on that mass alone.
                         double final_mass = Math.Min(max_last_mass, Math.Round(1.02 * temp_ion.Parent_charge * temp_ion.Triggered_mass + 20, 0));
-                        string mzInjectTargets_1 = "[(" + low_mass + "," + high_mass + ")]";
-                        newScan.Values["MsxInjectRanges"] = mzInjectTargets_1;
-                        outputScanSettings.Add("MsxInjectRanges\t" + mzInjectTargets_1);
+                        string mzInjectRanges = "[(" + low_mass + "," + high_mass + ")]";
+                        newScan.Values["MsxInjectRanges"] = mzInjectRanges;
+                        outputScanSettings.Add("MsxInjectRanges\t" + mzInjectRanges);
                         newScan.Values["FirstMass"] = mS2Settings.FirstMass.ToString();
                         outputScanSettings.Add("FirstMass\t" + mS2Settings.FirstMass.ToString());
                         newScan.Values["NCE"] = mS2Settings.DDA_NCE.ToString();
@@ -713,9 +713,9 @@ namespace Moonshot_1_3_RenneLorging
                             newScan.Values["MsxInjectTargets"] = mzInjectTargets_AGC;
                             outputScanSettings.Add("MsxInjectTargets\t" + mzInjectTargets_AGC);
                             //This adds the maximum injection time  
-                            string mzInjectTargets_MaxIT = "[" + mS2Settings.Max_IT + "]";
-                            newScan.Values["MsxInjectMaxITs"] = mzInjectTargets_MaxIT;
-                            outputScanSettings.Add("MsxInjectMaxITs\t" + mzInjectTargets_MaxIT);
+                            string mzInjectMaxITs = "[" + mS2Settings.Max_IT + "]";
+                            newScan.Values["MsxInjectMaxITs"] = mzInjectMaxITs;
+                            outputScanSettings.Add("MsxInjectMaxITs\t" + mzInjectMaxITs);
                         }
                         else
                         {
@@ -723,9 +723,9 @@ namespace Moonshot_1_3_RenneLorging
                             newScan.Values["MsxInjectTargets"] = mzInjectTargets_AGC;
                             outputScanSettings.Add("MsxInjectTargets\t" + mzInjectTargets_AGC);
                             //This adds the maximum injection time  
-                            string mzInjectTargets_MaxIT = "[" + mS2Settings.EndoMaxIT + "]";
-                            newScan.Values["MsxInjectMaxITs"] = mzInjectTargets_MaxIT;
-                            outputScanSettings.Add("MsxInjectMaxITs\t" + mzInjectTargets_MaxIT);
+                            string mzInjectMaxITs = "[" + mS2Settings.EndoMaxIT + "]";
+                            newScan.Values["MsxInjectMaxITs"] = mzInjectMaxITs;
+                            outputScanSettings.Add("MsxInjectMaxITs\t" + mzInjectMaxITs);
                         }
                       
                         Output_to_file(String.Join("\t", outputScanSettings));
@@ -758,14 +758,14 @@ namespace Moonshot_1_3_RenneLorging
         /// <summary>
         ///  This function will output to a string that is the name of the file. 
         /// </summary>
-        /// <param name="ouput_line"></param>
-        private void Output_to_file(String ouput_line)
+        /// <param name="output_line"></param>
+        private void Output_to_file(String output_line)
         {
             // The file is reopened in append mode for every line, so each line is on disk as soon
             // as it is written. Calls from different event threads are not serialised.
             using (StreamWriter sw = new StreamWriter(filename, true))
             {
-                sw.WriteLine(ouput_line);
+                sw.WriteLine(output_line);
             }
         }
         /// <summary>
@@ -804,10 +804,10 @@ namespace Moonshot_1_3_RenneLorging
             {
                 List<String> headers = new List<String>() { "Scan Number", "mz", "Charge", "Intensity", "Resolution" };
                 sw.WriteLine(String.Join("\t", headers));
-                foreach (var cat in data)
+                foreach (var scan_centroids in data)
                 {
-                    string scannum = cat.Key;
-                    foreach (var data_point in cat.Value)
+                    string scannum = scan_centroids.Key;
+                    foreach (var data_point in scan_centroids.Value)
                     {
                         List<Object> debug_lines = new List<Object>();
                         debug_lines.Add(scannum);
